@@ -210,7 +210,7 @@ namespace AurixFlasher.FLASH
         {
             bool result = true;
             //Logical sectors have inequal sizes 
-            uint imageSize = pMem.Size();
+            uint imageSize = (uint)pMem.Size();
             List<uint> uiSectorAddresses = new List<uint>();
 
             _LogicalSectors.Add(_uiAddrEnd);

@@ -1,0 +1,194 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Xunit;
+
+namespace AurixFlasher.Tests
+{
+    /// <summary>
+    /// The default jobs (-access DAS, -fast on) against the probe stand-in in stubs/.
+    /// </summary>
+    public class FlasherJobTests : Flasher
+    {
+        const string NoDifference = "::Flash memory differences found: 0 Bytes";
+
+        // bytes of the program image that differ from a blank (all zero) part
+        static int AppNonZeroBytes => Enumerable.Range(0, (int)AppWords)
+            .Sum(i => BitConverter.GetBytes(AppWord((uint)i)).Count(b => b != 0));
+
+        [Fact]
+        public void Help_PrintsTheOptionsAndExitsZero()
+        {
+            foreach (string option in new[] { "-help", "-h" })
+            {
+                var (code, output) = Run(option);
+                Assert.Equal(0, code);
+                Assert.Contains("AurixFlasher HELP:", output);
+                Assert.Contains("-log [file.xml]", output);
+            }
+        }
+
+        [Fact]
+        public void DetectOnly_ConnectsAndWritesTheXmlLogWithItsStylesheet()
+        {
+            var (code, output) = Run("-detect", "only", "-log", "logs/run.xml");
+
+            Assert.Equal(0, code);
+            Assert.Contains("Exit Status: pass", output);
+            var log = XDocument.Load(Path.Combine(Folder, "logs", "run.xml"));
+            Assert.Contains("href=\"Logger.xsl\"", log.Nodes().OfType<XProcessingInstruction>().Single().Data);
+            Assert.Equal("AurixFlasher", (string)log.Root.Attribute("application"));
+            Assert.Contains(log.Root.Elements("Entry"), e => e.Value == "Connected to DUT... [TRICORE]" && (string)e.Attribute("kind") == "Info");
+            Assert.True(File.Exists(Path.Combine(Folder, "logs", "Logger.xsl")));
+            Assert.DoesNotContain("Flash memory erase", output);
+        }
+
+        [Fact]
+        public void Hex_ProgramsTheImageThatAVerifyRunThenFinds()
+        {
+            WriteApp("app.hex");
+
+            var (code, output) = Run("-hex", "app.hex");
+            Assert.Equal(0, code);
+            Assert.Contains("::Flash memory erase", output);
+            Assert.Contains("Exit Status: pass", output);
+
+            (code, output) = Run("-prog", "off", "-erase", "off", "-ver", "on", "-hex", "app.hex");
+            Assert.Contains(NoDifference, output);
+            Assert.Equal(0, code);
+        }
+
+        [Fact]
+        public void Verify_OnABlankPart_CountsTheDifferingBytesAndFails()
+        {
+            WriteApp("app.hex");
+
+            var (code, output) = Run("-prog", "off", "-ver", "on", "-hex", "app.hex", "-log", "logs/run.xml");
+
+            Assert.Contains("::Flash memory differences found: " + AppNonZeroBytes + " Bytes", output);
+            Assert.Contains("::Flash memory content verification FAILED", Read("logs/run.xml"));
+            Assert.Equal(1, code);
+        }
+
+        [Fact]
+        public void Hex_WordOutsideEveryMemory_IsSkippedWithAWarning()
+        {
+            WriteApp("app.hex", 0x8000, Record(4, 0, 0x90, 0x00), Record(0, 0, 1, 2, 3, 4));
+
+            var (code, output) = Run("-hex", "app.hex", "-log", "logs/run.xml");
+
+            Assert.Equal(0, code);
+            Assert.Contains("trying to write on reserved memory addresses", output);
+            Assert.Contains("reserved area (0x90000000: 0x4030201), skipped.", Read("logs/run.xml"));
+            Assert.Contains(NoDifference, Run("-prog", "off", "-erase", "off", "-ver", "on", "-hex", "app.hex").output);
+        }
+
+        [Fact]
+        public void Hex_LineWithAWrongChecksum_Fails()
+        {
+            string file = Path.Combine(Folder, WriteApp("app.hex"));
+            var lines = File.ReadAllLines(file);
+            lines[3] = lines[3].Substring(0, lines[3].Length - 2) + "00";
+            File.WriteAllLines(file, lines);
+
+            var (code, output) = Run("-hex", "app.hex");
+
+            Assert.Equal(2, code);
+            Assert.Contains("Exit Status: fail", output);
+            Assert.DoesNotContain("::Flash memory program", output);
+        }
+
+        [Fact]
+        public void Elf_ProgramsTheSameContentAsTheHexFile()
+        {
+            WriteApp("app.hex");
+            Assert.Equal(0, Run("objcopy", new[] { "-I", "ihex", "-O", "elf32-little", "app.hex", "app.elf" }).code);
+            using (var elf = File.OpenWrite(Path.Combine(Folder, "app.elf")))
+            {
+                elf.Position = 18;    // e_machine: TriCore
+                elf.WriteByte(44);
+            }
+
+            var (code, output) = Run("-elf", "app.elf");
+            Assert.Contains("::ELF file parsing .......... (Done)", output);
+            Assert.Equal(0, code);
+
+            Assert.Contains(NoDifference, Run("-prog", "off", "-erase", "off", "-ver", "on", "-hex", "app.hex").output);
+        }
+
+        [Fact]
+        public void EraseAll_ErasesBeforeProgramming()
+        {
+            WriteApp("app.hex");
+
+            var (code, output) = Run("-erase", "all", "-hex", "app.hex", "-log", "logs/run.xml");
+
+            Assert.Equal(0, code);
+            Assert.Contains("::Flash memory erase", output);
+            Assert.Contains("Erase status: RES = 0x0 HS = 0xe", Read("logs/run.xml"));
+        }
+
+        [Fact]
+        public void EraseOffAndProgOff_LeaveThePartAsItWas()
+        {
+            WriteApp("app.hex");
+
+            var (code, output) = Run("-erase", "off", "-prog", "off", "-hex", "app.hex");
+
+            Assert.Equal(0, code);
+            Assert.DoesNotContain("::Flash memory erase", output);
+            Assert.DoesNotContain("::Flash memory program", output);
+            Assert.Contains("differences found: " + AppNonZeroBytes, Run("-prog", "off", "-erase", "off", "-ver", "on", "-hex", "app.hex").output);
+        }
+
+        [Fact]
+        public void Background_FillsEveryUnusedFlashWord()
+        {
+            WriteApp("app.hex");
+
+            Assert.Equal(0, Run("-background", "7", "-hex", "app.hex").code);
+
+            var (code, output) = Run("-prog", "off", "-erase", "off", "-ver", "on", "-background", "7", "-hex", "app.hex");
+            Assert.Contains(NoDifference, output);
+            Assert.Equal(0, code);
+        }
+
+        [Fact]
+        public void Dump_WritesTheImageAsAddressDataLines()
+        {
+            WriteApp("app.hex");
+
+            Assert.Equal(0, Run("-prog", "off", "-hex", "app.hex", "-dump", "image.txt").code);
+
+            var lines = File.ReadAllLines(Path.Combine(Folder, "image.txt"));
+            Assert.Equal((int)AppWords, lines.Length);
+            Assert.Equal("0xA0000000, 0x11110000", lines[0]);
+            Assert.Equal(string.Format("0xA0004FFC, 0x{0:X8}", AppWord(AppWords - 1)), lines.Last());
+        }
+
+        [Fact]
+        public void Gui_OpensTheProgressWindowAndEndsByItself()
+        {
+            WriteApp("app.hex");
+
+            var (code, output) = Run("xvfb-run", new[] { "-a", "mono", Exe, "-gui", "on", "-hex", "app.hex", "-ver", "on" });
+
+            Assert.Contains(NoDifference, output);
+            Assert.Contains("Exit Status: pass", output);
+            Assert.Equal(0, code);
+        }
+
+        [Fact]
+        public void SramData_IsWrittenAndVerifiedAfterFlashing()
+        {
+            WriteApp("app.hex", 0x8000, Record(4, 0, 0x70, 0x01), Record(0, 0, 1, 0, 0, 0, 2, 0, 0, 0, 3, 0, 0, 0));
+
+            var (code, output) = Run("-hex", "app.hex", "-ver", "on");
+
+            Assert.Contains("::Writing SRAM .......... (Done)", output);
+            Assert.Contains(NoDifference + "\n::SRAM memory differences found: 0 Bytes", output);
+            Assert.Equal(0, code);
+        }
+    }
+}
