@@ -13,6 +13,7 @@ namespace AurixFlasher.ACCESS
         private bool bConnected = false;
         private Dictionary<UInt32,UInt32> _DUT = new Dictionary<UInt32, UInt32>();
         private UInt32 _MemoryResetValue = 0xEEEEEEEE;
+        private const UInt32 IFXCHIP_ID = 0xF0036140; // IFX chip ID register address
 
         #region Access members
         public override bool isConnected { get { return bConnected; } }
@@ -52,6 +53,8 @@ namespace AurixFlasher.ACCESS
         public override string GetModel() { return "Dummy Access"; }
         public override string GetVersion() { return "1.0.0.0"; }
         public override string GetDUT() { return "DUT"; }
+        public override string GetDUTFamily() { return "AURIX"; }
+        public override uint GetCHIP_ID() { return read32(IFXCHIP_ID); }
 
         public override bool write32(uint address, uint data)
         {

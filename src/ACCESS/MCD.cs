@@ -50,6 +50,7 @@ namespace AurixFlasher.ACCESS
         /// </summary>
         private uint _MemoryResetValue = 0xEEEEEEEE;
         private bool bConnected; // True is connected, False is malfunctioning
+        private const UInt32 IFXCHIP_ID = 0xF0036140; // IFX chip ID register address
         public MCD(string sType)
         {
             _sType = sType;
@@ -120,6 +121,8 @@ namespace AurixFlasher.ACCESS
             return sVersion;
         }
         public override string GetDUT() { return "DUT"; }
+        public override string GetDUTFamily() { return "AURIX"; }
+        public override uint GetCHIP_ID() { return read32(IFXCHIP_ID); }
         public override bool ResetAndHalt()
         {
             UInt32 retVal = 0;
@@ -272,6 +275,7 @@ namespace AurixFlasher.ACCESS
             {
                 return false;
             }
+            bConnected = true;
             return true; // Initialization Success            
         }
     }

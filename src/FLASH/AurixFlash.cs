@@ -79,6 +79,7 @@ namespace AurixFlasher.FLASH
                 {
                     _uiAddrStart = 0xA0000000;
                     _Sectors.Add(0xA0000000);
+                    addLogicalSectors(0xA0000000);
                     _Sectors.Add(0xA0080000);
                     _Sectors.Add(0xA0100000);
                     _Sectors.Add(0xA0180000);
@@ -87,6 +88,7 @@ namespace AurixFlasher.FLASH
                 if (_nFlashBanks >= 1)
                 {
                     _Sectors.Add(0xA0200000);
+                    addLogicalSectors(0xA0200000);
                     _Sectors.Add(0xA0280000);
                     _Sectors.Add(0xA0300000);
                     _Sectors.Add(0xA0380000);
@@ -95,6 +97,7 @@ namespace AurixFlasher.FLASH
                 if (_nFlashBanks >= 2)
                 {
                     _Sectors.Add(0xA0400000);
+                    addLogicalSectors(0xA0400000);
                     _Sectors.Add(0xA0480000);
                     _Sectors.Add(0xA0500000);
                     _Sectors.Add(0xA0580000);
@@ -103,6 +106,7 @@ namespace AurixFlasher.FLASH
                 if (_nFlashBanks >= 4)
                 {
                     _Sectors.Add(0xA0600000);
+                    addLogicalSectors(0xA0600000);
                     _Sectors.Add(0xA0680000);
                     _Sectors.Add(0xA0700000);
                     _Sectors.Add(0xA0780000);
@@ -362,6 +366,22 @@ namespace AurixFlasher.FLASH
                 Globals.myLogger.AddAbort(Globals.sAppName + "::" + ex.TargetSite.Name + "::Error: " + ex.Message);
                 return false;
             }
+        }
+        //.........................................................................
+        public override bool checkHexProgram(MemoryImage firmware)
+        {
+            bool result = true;
+
+            // FlashIt programs only [_uiAddrStart, _uiAddrEnd)
+            foreach (KeyValuePair<uint, uint> pair in firmware.getDictionary())
+            {
+                if (pair.Key < _uiAddrStart || pair.Key >= _uiAddrEnd)
+                {
+                    Globals.myLogger.AddWarning(Globals.sAppName + "::Warning: HEX file data outside the flash memory (0x" + Convert.ToString(pair.Key, 16) + ": 0x" + Convert.ToString(pair.Value, 16) + ") is not programmed.");
+                    result = false;
+                }
+            }
+            return result;
         }
         //.........................................................................
         public override bool Copy(MemoryImage pMem)
