@@ -135,6 +135,7 @@ static void driver_program(uint32_t lut)
             mem_write(dest + i, mem_read(lut + 4 + i, 4), 4);
 }
 
+/* the count of differing bytes starts at 0 with the first verify command of a run */
 static void driver_verify(uint32_t lut)
 {
     uint32_t differences = verifyCounted ? mem_read(FLAX_VERIFY_ADDR, 4) : 0;
