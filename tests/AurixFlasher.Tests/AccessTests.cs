@@ -45,7 +45,7 @@ namespace AurixFlasher.Tests
             Assert.Equal(0, code);
             Assert.Contains("::Flash memory erase .......... .", output);
             Assert.Contains("Firmware OK", Read("logs/run.xml"));
-            Assert.Contains("::Flash memory differences found: 0 Bytes", Run("-prog", "off", "-erase", "off", "-ver", "on", "-hex", "app.hex").output);
+            Assert.Contains(NoDifference, VerifyApp().output);
         }
 
         [Fact]

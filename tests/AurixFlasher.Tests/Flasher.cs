@@ -12,6 +12,7 @@ namespace AurixFlasher.Tests
     /// </summary>
     public class Flasher : IDisposable
     {
+        public const string NoDifference = "::Flash memory differences found: 0 Bytes";
         public const uint AppWords = 5120;    // 20 KB: crosses a logical sector and fills both look-up tables
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "aurixflasher-" + Guid.NewGuid().ToString("n"));
 
@@ -57,6 +58,10 @@ namespace AurixFlasher.Tests
         /// exit code and what it printed.
         /// </summary>
         public (int code, string output) Run(params string[] args) => Run("mono", new[] { Exe }.Concat(args));
+
+        /// <summary>A run that only verifies the part against app.hex.</summary>
+        public (int code, string output) VerifyApp(params string[] more) =>
+            Run(new[] { "-prog", "off", "-erase", "off", "-ver", "on" }.Concat(more).Concat(new[] { "-hex", "app.hex" }).ToArray());
 
         public (int code, string output) Run(string program, IEnumerable<string> args)
         {

@@ -11,8 +11,6 @@ namespace AurixFlasher.Tests
     /// </summary>
     public class FlasherJobTests : Flasher
     {
-        const string NoDifference = "::Flash memory differences found: 0 Bytes";
-
         // bytes of the program image that differ from a blank (all zero) part
         static int AppNonZeroBytes => Enumerable.Range(0, (int)AppWords)
             .Sum(i => BitConverter.GetBytes(AppWord((uint)i)).Count(b => b != 0));
@@ -54,7 +52,7 @@ namespace AurixFlasher.Tests
             Assert.Contains("::Flash memory erase", output);
             Assert.Contains("Exit Status: pass", output);
 
-            (code, output) = Run("-prog", "off", "-erase", "off", "-ver", "on", "-hex", "app.hex");
+            (code, output) = VerifyApp();
             Assert.Contains(NoDifference, output);
             Assert.Equal(0, code);
         }
@@ -81,7 +79,7 @@ namespace AurixFlasher.Tests
             Assert.Equal(0, code);
             Assert.Contains("trying to write on reserved memory addresses", output);
             Assert.Contains("reserved area (0x90000000: 0x4030201), skipped.", Read("logs/run.xml"));
-            Assert.Contains(NoDifference, Run("-prog", "off", "-erase", "off", "-ver", "on", "-hex", "app.hex").output);
+            Assert.Contains(NoDifference, VerifyApp().output);
         }
 
         [Fact]
@@ -114,7 +112,7 @@ namespace AurixFlasher.Tests
             Assert.Contains("::ELF file parsing .......... (Done)", output);
             Assert.Equal(0, code);
 
-            Assert.Contains(NoDifference, Run("-prog", "off", "-erase", "off", "-ver", "on", "-hex", "app.hex").output);
+            Assert.Contains(NoDifference, VerifyApp().output);
         }
 
         [Fact]
@@ -139,7 +137,7 @@ namespace AurixFlasher.Tests
             Assert.Equal(0, code);
             Assert.DoesNotContain("::Flash memory erase", output);
             Assert.DoesNotContain("::Flash memory program", output);
-            Assert.Contains("differences found: " + AppNonZeroBytes, Run("-prog", "off", "-erase", "off", "-ver", "on", "-hex", "app.hex").output);
+            Assert.Contains("differences found: " + AppNonZeroBytes, VerifyApp().output);
         }
 
         [Fact]
@@ -149,7 +147,7 @@ namespace AurixFlasher.Tests
 
             Assert.Equal(0, Run("-background", "7", "-hex", "app.hex").code);
 
-            var (code, output) = Run("-prog", "off", "-erase", "off", "-ver", "on", "-background", "7", "-hex", "app.hex");
+            var (code, output) = VerifyApp("-background", "7");
             Assert.Contains(NoDifference, output);
             Assert.Equal(0, code);
         }
