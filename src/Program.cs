@@ -189,7 +189,7 @@ namespace AurixFlasher
                                         break;
 
                                     default:
-                                        Globals.cArgv.Add(new ARGV() { Option = args[i].ToLower(), Parameter = args[i + 1].ToLower() });
+                                        Globals.cArgv.Add(new ARGV() { Option = args[i].ToLower(), Parameter = args[i + 1] });
                                         break;
                                 }
 
@@ -445,7 +445,7 @@ namespace AurixFlasher
                     case "-hex":
                         try
                         {
-                            if ((bRet) && (a.Parameter.EndsWith("hex")))
+                            if ((bRet) && (a.Parameter.ToLower().EndsWith("hex")))
                             {
                                 string ss = "";
 
@@ -478,7 +478,7 @@ namespace AurixFlasher
                     case "-elf":
                         try
                         {
-                            if ((bRet) && (a.Parameter.EndsWith("elf")))
+                            if ((bRet) && (a.Parameter.ToLower().EndsWith("elf")))
                             {
                                 string ss = "";
 

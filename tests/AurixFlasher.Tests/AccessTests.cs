@@ -24,9 +24,9 @@ namespace AurixFlasher.Tests
         [Fact]
         public void Dummy_Hex_EndsInNotSupported()
         {
-            WriteApp("app.hex");
+            WriteApp(App);
 
-            var (code, output) = Run("-access", "dummy", "-hex", "app.hex");
+            var (code, output) = Run("-access", "dummy", "-hex", App);
 
             Assert.Equal(2, code);
             Assert.Contains("The connected device is not supported yet.", output);
@@ -37,10 +37,10 @@ namespace AurixFlasher.Tests
         [InlineData("MCD")]
         public void FastOff_ErasesAndProgramsTheImage(string access)
         {
-            WriteApp("app.hex");
-            WriteApp("flash.hex", 0xA000);
+            WriteApp(App);
+            WriteApp(In("Flash.hex"), 0xA000);
 
-            var (code, output) = Run("-access", access, "-fast", "off", "-hex", "flash.hex", "-log", "logs/run.xml");
+            var (code, output) = Run("-access", access, "-fast", "off", "-hex", In("Flash.hex"), "-log", "logs/run.xml");
 
             Assert.Equal(0, code);
             Assert.Contains("::Flash memory erase .......... .", output);
@@ -51,9 +51,9 @@ namespace AurixFlasher.Tests
         [Fact]
         public void FastOff_WordsOutsideTheFlash_AreWarnedOf()
         {
-            WriteApp("app.hex");
+            WriteApp(App);
 
-            var (code, _) = Run("-fast", "off", "-hex", "app.hex", "-log", "logs/run.xml");
+            var (code, _) = Run("-fast", "off", "-hex", App, "-log", "logs/run.xml");
 
             Assert.Equal(0, code);
             string log = Read("logs/run.xml");
@@ -64,12 +64,12 @@ namespace AurixFlasher.Tests
         [Fact]
         public void FastOff_Copy_DumpsWhatThePartHolds()
         {
-            WriteApp("app.hex");
-            Assert.Equal(0, Run("-hex", "app.hex").code);
+            WriteApp(App);
+            Assert.Equal(0, Run("-hex", App).code);
 
-            Assert.Equal(0, Run("-fast", "off", "-copy", "on", "-dump", "flash.txt").code);
+            Assert.Equal(0, Run("-fast", "off", "-copy", "on", "-dump", In("Flash.txt")).code);
 
-            var lines = File.ReadLines(Path.Combine(Folder, "flash.txt")).Take((int)AppWords + 1).ToArray();
+            var lines = File.ReadLines(In("Flash.txt")).Take((int)AppWords + 1).ToArray();
             for (uint i = 0; i < AppWords; i++)
                 Assert.Equal(string.Format("0x{0:X8}, 0x{1:X8}", 0xA0000000 + 4 * i, AppWord(i)), lines[i]);
             Assert.Equal("0xA0005000, 0x00000000", lines[AppWords]);

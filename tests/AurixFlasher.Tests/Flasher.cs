@@ -14,7 +14,7 @@ namespace AurixFlasher.Tests
     {
         public const string NoDifference = "::Flash memory differences found: 0 Bytes";
         public const uint AppWords = 5120;    // 20 KB: crosses a logical sector and fills both look-up tables
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "aurixflasher-" + Guid.NewGuid().ToString("n"));
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "AurixFlasher-" + Guid.NewGuid().ToString("n"));
 
         public Flasher()
         {
@@ -22,6 +22,11 @@ namespace AurixFlasher.Tests
         }
 
         public static string Exe => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AurixFlasher.exe");
+
+        /// <summary>A file in this test's folder, by its full path.</summary>
+        public string In(string name) => Path.Combine(Folder, name);
+
+        public string App => In("App.hex");
 
         public static uint AppWord(uint i) => 0x11110000 + i * 7;
 
@@ -59,9 +64,9 @@ namespace AurixFlasher.Tests
         /// </summary>
         public (int code, string output) Run(params string[] args) => Run("mono", new[] { Exe }.Concat(args));
 
-        /// <summary>A run that only verifies the part against app.hex.</summary>
+        /// <summary>A run that only verifies the part against App.hex.</summary>
         public (int code, string output) VerifyApp(params string[] more) =>
-            Run(new[] { "-prog", "off", "-erase", "off", "-ver", "on" }.Concat(more).Concat(new[] { "-hex", "app.hex" }).ToArray());
+            Run(new[] { "-prog", "off", "-erase", "off", "-ver", "on" }.Concat(more).Concat(new[] { "-hex", App }).ToArray());
 
         public (int code, string output) Run(string program, IEnumerable<string> args)
         {

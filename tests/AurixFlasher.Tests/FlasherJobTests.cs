@@ -45,9 +45,9 @@ namespace AurixFlasher.Tests
         [Fact]
         public void Hex_ProgramsTheImageThatAVerifyRunThenFinds()
         {
-            WriteApp("app.hex");
+            WriteApp(App);
 
-            var (code, output) = Run("-hex", "app.hex");
+            var (code, output) = Run("-hex", App);
             Assert.Equal(0, code);
             Assert.Contains("::Flash memory erase", output);
             Assert.Contains("Exit Status: pass", output);
@@ -60,9 +60,9 @@ namespace AurixFlasher.Tests
         [Fact]
         public void Verify_OnABlankPart_CountsTheDifferingBytesAndFails()
         {
-            WriteApp("app.hex");
+            WriteApp(App);
 
-            var (code, output) = Run("-prog", "off", "-ver", "on", "-hex", "app.hex", "-log", "logs/run.xml");
+            var (code, output) = Run("-prog", "off", "-ver", "on", "-hex", App, "-log", "logs/run.xml");
 
             Assert.Contains("::Flash memory differences found: " + AppNonZeroBytes + " Bytes", output);
             Assert.Contains("::Flash memory content verification FAILED", Read("logs/run.xml"));
@@ -72,9 +72,9 @@ namespace AurixFlasher.Tests
         [Fact]
         public void Hex_WordOutsideEveryMemory_IsSkippedWithAWarning()
         {
-            WriteApp("app.hex", 0x8000, Record(4, 0, 0x90, 0x00), Record(0, 0, 1, 2, 3, 4));
+            WriteApp(App, 0x8000, Record(4, 0, 0x90, 0x00), Record(0, 0, 1, 2, 3, 4));
 
-            var (code, output) = Run("-hex", "app.hex", "-log", "logs/run.xml");
+            var (code, output) = Run("-hex", App, "-log", "logs/run.xml");
 
             Assert.Equal(0, code);
             Assert.Contains("trying to write on reserved memory addresses", output);
@@ -85,12 +85,12 @@ namespace AurixFlasher.Tests
         [Fact]
         public void Hex_LineWithAWrongChecksum_Fails()
         {
-            string file = Path.Combine(Folder, WriteApp("app.hex"));
+            string file = WriteApp(App);
             var lines = File.ReadAllLines(file);
             lines[3] = lines[3].Substring(0, lines[3].Length - 2) + "00";
             File.WriteAllLines(file, lines);
 
-            var (code, output) = Run("-hex", "app.hex");
+            var (code, output) = Run("-hex", App);
 
             Assert.Equal(2, code);
             Assert.Contains("Exit Status: fail", output);
@@ -100,15 +100,15 @@ namespace AurixFlasher.Tests
         [Fact]
         public void Elf_ProgramsTheSameContentAsTheHexFile()
         {
-            WriteApp("app.hex");
-            Assert.Equal(0, Run("objcopy", new[] { "-I", "ihex", "-O", "elf32-little", "app.hex", "app.elf" }).code);
-            using (var elf = File.OpenWrite(Path.Combine(Folder, "app.elf")))
+            WriteApp(App);
+            Assert.Equal(0, Run("objcopy", new[] { "-I", "ihex", "-O", "elf32-little", App, In("App.elf") }).code);
+            using (var elf = File.OpenWrite(In("App.elf")))
             {
                 elf.Position = 18;    // e_machine: TriCore
                 elf.WriteByte(44);
             }
 
-            var (code, output) = Run("-elf", "app.elf");
+            var (code, output) = Run("-elf", In("App.elf"));
             Assert.Contains("::ELF file parsing .......... (Done)", output);
             Assert.Equal(0, code);
 
@@ -118,9 +118,9 @@ namespace AurixFlasher.Tests
         [Fact]
         public void EraseAll_ErasesBeforeProgramming()
         {
-            WriteApp("app.hex");
+            WriteApp(App);
 
-            var (code, output) = Run("-erase", "all", "-hex", "app.hex", "-log", "logs/run.xml");
+            var (code, output) = Run("-erase", "all", "-hex", App, "-log", "logs/run.xml");
 
             Assert.Equal(0, code);
             Assert.Contains("::Flash memory erase", output);
@@ -130,9 +130,9 @@ namespace AurixFlasher.Tests
         [Fact]
         public void EraseOffAndProgOff_LeaveThePartAsItWas()
         {
-            WriteApp("app.hex");
+            WriteApp(App);
 
-            var (code, output) = Run("-erase", "off", "-prog", "off", "-hex", "app.hex");
+            var (code, output) = Run("-erase", "off", "-prog", "off", "-hex", App);
 
             Assert.Equal(0, code);
             Assert.DoesNotContain("::Flash memory erase", output);
@@ -143,9 +143,9 @@ namespace AurixFlasher.Tests
         [Fact]
         public void Background_FillsEveryUnusedFlashWord()
         {
-            WriteApp("app.hex");
+            WriteApp(App);
 
-            Assert.Equal(0, Run("-background", "7", "-hex", "app.hex").code);
+            Assert.Equal(0, Run("-background", "7", "-hex", App).code);
 
             var (code, output) = VerifyApp("-background", "7");
             Assert.Contains(NoDifference, output);
@@ -155,11 +155,12 @@ namespace AurixFlasher.Tests
         [Fact]
         public void Dump_WritesTheImageAsAddressDataLines()
         {
-            WriteApp("app.hex");
+            WriteApp(App);
 
-            Assert.Equal(0, Run("-prog", "off", "-hex", "app.hex", "-dump", "image.txt").code);
+            Assert.Equal(0, Run("-prog", "off", "-hex", App, "-dump", In("Image.txt")).code);
 
-            var lines = File.ReadAllLines(Path.Combine(Folder, "image.txt"));
+            Assert.Contains(In("Image.txt"), Directory.GetFiles(Folder));
+            var lines = File.ReadAllLines(In("Image.txt"));
             Assert.Equal((int)AppWords, lines.Length);
             Assert.Equal("0xA0000000, 0x11110000", lines[0]);
             Assert.Equal(string.Format("0xA0004FFC, 0x{0:X8}", AppWord(AppWords - 1)), lines.Last());
@@ -168,9 +169,9 @@ namespace AurixFlasher.Tests
         [Fact]
         public void Gui_OpensTheProgressWindowAndEndsByItself()
         {
-            WriteApp("app.hex");
+            WriteApp(App);
 
-            var (code, output) = Run("xvfb-run", new[] { "-a", "mono", Exe, "-gui", "on", "-hex", "app.hex", "-ver", "on" });
+            var (code, output) = Run("xvfb-run", new[] { "-a", "mono", Exe, "-gui", "on", "-hex", App, "-ver", "on" });
 
             Assert.Contains(NoDifference, output);
             Assert.Contains("Exit Status: pass", output);
@@ -180,9 +181,9 @@ namespace AurixFlasher.Tests
         [Fact]
         public void SramData_IsWrittenAndVerifiedAfterFlashing()
         {
-            WriteApp("app.hex", 0x8000, Record(4, 0, 0x70, 0x01), Record(0, 0, 1, 0, 0, 0, 2, 0, 0, 0, 3, 0, 0, 0));
+            WriteApp(App, 0x8000, Record(4, 0, 0x70, 0x01), Record(0, 0, 1, 0, 0, 0, 2, 0, 0, 0, 3, 0, 0, 0));
 
-            var (code, output) = Run("-hex", "app.hex", "-ver", "on");
+            var (code, output) = Run("-hex", App, "-ver", "on");
 
             Assert.Contains("::Writing SRAM .......... (Done)", output);
             Assert.Contains(NoDifference + "\n::SRAM memory differences found: 0 Bytes", output);
