@@ -176,7 +176,7 @@ namespace AurixFlasher.FLASH
                             if (!logicalSectorsToErase.Contains(_LogicalSectors.ElementAt(a)))
                             {
                                 logicalSectorsToErase.Add(_LogicalSectors.ElementAt(a));
-                                flashAddr = _LogicalSectors.ElementAt(a + 1);
+                                flashAddr = _LogicalSectors.ElementAt(a + 1) - _uiAddrStep;
                                 break;
                             }
                         }

@@ -128,6 +128,26 @@ namespace AurixFlasher.Tests
         }
 
         [Fact]
+        public void EraseOn_ErasesTheSectorWhoseFirstWordAloneIsUsed()
+        {
+            // 2 KB from 0xA0000000 on, and the first word of the next logical sector, 0xA0004000
+            var lines = new[] { Record(4, 0, 0xA0, 0x00) }
+                .Concat(Enumerable.Range(0, 128).Select(i => Record(0, i * 16, Enumerable.Repeat((byte)0x5A, 16).ToArray())))
+                .Concat(new[] { Record(0, 0x4000, 1, 2, 3, 4), Record(1, 0) });
+            File.WriteAllLines(App, lines);
+
+            Assert.Equal(0, Run("-hex", App).code);
+
+            // the erase table the driver got at 0x70005000, in the part's memory as stubs/probe.c keeps it
+            using (var image = new BinaryReader(File.OpenRead(In("device.img"))))
+            {
+                while (image.ReadUInt32() != 0x70005000 >> 12)
+                    image.ReadBytes(4096);
+                Assert.Equal(new uint[] { 0xA0000000, 2, 0, 0 }, Enumerable.Range(0, 4).Select(_ => image.ReadUInt32()));
+            }
+        }
+
+        [Fact]
         public void EraseOffAndProgOff_LeaveThePartAsItWas()
         {
             WriteApp(App);
