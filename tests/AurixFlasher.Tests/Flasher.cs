@@ -45,7 +45,7 @@ namespace AurixFlasher.Tests
             lines.AddRange(moreRecords);
             lines.Add(Record(5, 0, 0x80, 0x00, 0x00, 0x20));
             lines.Add(Record(1, 0));
-            File.WriteAllLines(Path.Combine(Folder, name), lines);
+            File.WriteAllLines(In(name), lines);
             return name;
         }
 
@@ -79,7 +79,7 @@ namespace AurixFlasher.Tests
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["PATH"] = Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
-            info.EnvironmentVariables["AURIX_DEVICE_IMAGE"] = Path.Combine(Folder, "device.img");
+            info.EnvironmentVariables["AURIX_DEVICE_IMAGE"] = In("device.img");
             using (var process = Process.Start(info))
             {
                 var error = process.StandardError.ReadToEndAsync();
@@ -89,7 +89,7 @@ namespace AurixFlasher.Tests
             }
         }
 
-        public string Read(string name) => File.ReadAllText(Path.Combine(Folder, name));
+        public string Read(string name) => File.ReadAllText(In(name));
 
         static string Stubs
         {

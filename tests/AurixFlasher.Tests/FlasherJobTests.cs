@@ -34,11 +34,11 @@ namespace AurixFlasher.Tests
 
             Assert.Equal(0, code);
             Assert.Contains("Exit Status: pass", output);
-            var log = XDocument.Load(Path.Combine(Folder, "logs", "run.xml"));
+            var log = XDocument.Load(In("logs/run.xml"));
             Assert.Contains("href=\"Logger.xsl\"", log.Nodes().OfType<XProcessingInstruction>().Single().Data);
             Assert.Equal("AurixFlasher", (string)log.Root.Attribute("application"));
             Assert.Contains(log.Root.Elements("Entry"), e => e.Value == "Connected to DUT... [TRICORE]" && (string)e.Attribute("kind") == "Info");
-            Assert.True(File.Exists(Path.Combine(Folder, "logs", "Logger.xsl")));
+            Assert.True(File.Exists(In("logs/Logger.xsl")));
             Assert.DoesNotContain("Flash memory erase", output);
         }
 

@@ -18,7 +18,7 @@ namespace AurixFlasher.Tests
 
         string Write(params string[] lines)
         {
-            string file = Path.Combine(Folder, Path.GetRandomFileName() + ".hex");
+            string file = In(Path.GetRandomFileName() + ".hex");
             File.WriteAllLines(file, lines);
             return file;
         }
