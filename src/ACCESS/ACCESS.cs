@@ -32,8 +32,9 @@ namespace AurixFlasher.ACCESS
 
                 }
             }
-            catch
+            catch (Exception e)
             {
+                Globals.myLogger.AddAbort(Globals.sAppName + "::" + e.TargetSite.Name + "::Error: " + e.Message);
                 _sType = "NONE";
                 hAccess = null;
             }

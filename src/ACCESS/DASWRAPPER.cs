@@ -198,7 +198,8 @@ namespace AurixFlasher.ACCESS
 
             hStatus = setDebugLevel(DAS_DEBUG_LEVEL);
             hStatus = connectServer(pHost, 0);
-            if (hStatus != 0)
+            Marshal.FreeHGlobal(pHost);
+            if (hStatus > 0)
             {
                 hStatus = connectDevice((int)Globals.mDUT.uiDASPortNumber);
                 if (hStatus == 0)
@@ -247,7 +248,7 @@ namespace AurixFlasher.ACCESS
 
         public override bool write32(uint address, uint data)
         {
-            if (!bConnected) return true;
+            if (!bConnected) return false;
 
             UInt32 hStatus = _MemoryResetValue;
 
@@ -265,7 +266,7 @@ namespace AurixFlasher.ACCESS
 
         public override bool write16(uint address, ushort data)
         {
-            if (!bConnected) return true;
+            if (!bConnected) return false;
 
             UInt32 hStatus = (ushort)_MemoryResetValue;
 
@@ -283,7 +284,7 @@ namespace AurixFlasher.ACCESS
 
         public override bool write8(uint address, byte data)
         {
-            if (!bConnected) return true;
+            if (!bConnected) return false;
 
             UInt32 hStatus = (byte)_MemoryResetValue;
 
@@ -522,7 +523,7 @@ namespace AurixFlasher.ACCESS
 
         private bool setDataBlock(int select, int len, byte[] buffer)
         {
-            if (!bConnected) return true;
+            if (!bConnected) return false;
 
             int hStatus = (byte)_MemoryResetValue;
 
@@ -689,7 +690,12 @@ namespace AurixFlasher.ACCESS
             {
                 return bConnected;
             }
-
+            finally
+            {
+                Marshal.FreeHGlobal(pHost);
+                Marshal.FreeHGlobal(pServer);
+                Marshal.FreeHGlobal(pBuffer);
+            }
 
             bConnected = true;
             this.getDeviceCHIP_ID();

@@ -100,7 +100,7 @@ namespace AurixFlasher.ACCESS
 
             try
             {
-                _DUT.TryGetValue(address, out value);
+                if (!_DUT.TryGetValue(address, out value)) value = _MemoryResetValue;
                 return true;
             }
             catch

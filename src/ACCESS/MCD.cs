@@ -128,7 +128,7 @@ namespace AurixFlasher.ACCESS
             UInt32 retVal = 0;
             // Sent through the same command parser as the frequency set-up; any nonzero status
             // counts as failure.
-            string sCOMMAND = "rsthlt";
+            string sCOMMAND = "rsthlt" + "\0";
             retVal = MCD_Parser(sCOMMAND.ToCharArray());
             if (retVal != 0)
             {
@@ -141,7 +141,7 @@ namespace AurixFlasher.ACCESS
         public override bool write32(uint address, uint data)
         {
             // A nonzero native status or an exception from the call both give false.
-            if (bConnected == false) return true;
+            if (bConnected == false) return false;
             UInt32 res = _MemoryResetValue;
             try
             {
@@ -159,7 +159,7 @@ namespace AurixFlasher.ACCESS
         }
         public override bool write16(uint address, UInt16 data)
         {
-            if (bConnected == false) return true;
+            if (bConnected == false) return false;
             UInt16 res = (ushort)_MemoryResetValue;
             try
             {
@@ -177,7 +177,7 @@ namespace AurixFlasher.ACCESS
         }
         public override bool write8(uint address, byte data)
         {
-            if (bConnected == false) return true;
+            if (bConnected == false) return false;
             byte res = (byte)_MemoryResetValue;
             try
             {
@@ -256,8 +256,8 @@ namespace AurixFlasher.ACCESS
             {
                 // Asks the wrapper to load the named probe library and connect on localhost, core
                 // 0; any nonzero return means the server did not start.
-                String sLIBNAME = "mcdxdas.dll";
-                String sHOST = "localhost";
+                String sLIBNAME = "mcdxdas.dll" + "\0";
+                String sHOST = "localhost" + "\0";
                 try
                 {
                     retVal_startserver = MCD_startServer(sLIBNAME.ToCharArray(), sHOST.ToCharArray(), 0);
