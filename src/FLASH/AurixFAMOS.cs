@@ -515,7 +515,7 @@ namespace AurixFlasher.FLASH
             {
                 bool exists = true;
                 uint data = 0;
-                if (addr >= _uiFlashAddrStart && addr <= _uiFlashAddrEnd)
+                if (addr >= _uiFlashAddrStart && addr < _uiFlashAddrEnd)
                 {
                     if (wordIndex * _uiAddrStep % uiMaxBlockSize == 0)
                     {
@@ -600,7 +600,7 @@ namespace AurixFlasher.FLASH
             ushort lutIndex = 0;
             ushort physicalIndex = 0;
 
-            while (sectors.ElementAt(0) > _PhysicalSectors.ElementAt(physicalIndex))
+            while (sectors.Count > 0 && sectors.ElementAt(0) >= _PhysicalSectors.ElementAt(physicalIndex) + _physicalSectorDimension)
                 physicalIndex++;
 
             for (int s = 0; s < sectors.Count; s++)
@@ -854,7 +854,7 @@ namespace AurixFlasher.FLASH
             if (address < Globals.connectedDevice.memory.ElementAt(0).uiMemoryStartAddress)
                 return Globals.connectedDevice.memory.ElementAt(0).uiMemoryStartAddress;
 
-            for (int i = 0; i < Globals.connectedDevice.memory.Count - 2; i++)
+            for (int i = 0; i < Globals.connectedDevice.memory.Count - 1; i++)
             {
 
                 if (address >= Globals.connectedDevice.memory.ElementAt(i).uiMemoryStartAddress && address < Globals.connectedDevice.memory.ElementAt(i).uiMemoryEndAddress + 1 - _uiAddrStep)
@@ -913,7 +913,7 @@ namespace AurixFlasher.FLASH
                     }
                     else
                     {
-                        Globals.eraseBar.Value = programmed * (Globals.flashBar.Maximum - Globals.flashBar.Minimum) / hexSize;
+                        Globals.eraseBar.Value = programmed * (Globals.eraseBar.Maximum - Globals.eraseBar.Minimum) / hexSize;
                         if (programmed == hexSize)
                         {
                             Globals.eraseBar.ForeColor = System.Drawing.Color.Green;
@@ -979,7 +979,7 @@ namespace AurixFlasher.FLASH
                 else
                 {
                     Globals.verifyBarLabel.Text += " - " + nDifferences + " different " + ((nDifferences > 1 || nDifferences == 0) ? "Bytes" : "Byte") + " found.";
-                    if (nDifferences > 1)
+                    if (nDifferences > 0)
                     {
                         Globals.verifyBarLabel.ForeColor = System.Drawing.Color.Red;
                         Globals.verifyBar.ForeColor = System.Drawing.Color.Red;
@@ -1035,7 +1035,7 @@ namespace AurixFlasher.FLASH
 
             SortedDictionary<uint, uint> finalDictionary = SRAM_firmware.getDictionary();
             verifyAddr = SRAM_firmware.FirstAddress();
-            while (verifyAddr < SRAM_firmware.LastAddress())
+            while (verifyAddr <= SRAM_firmware.LastAddress())
             {
                 if (isReservedAddress(verifyAddr))
                 {
@@ -1092,6 +1092,7 @@ namespace AurixFlasher.FLASH
                             }
                             verifyAddr += _uiAddrStep;
                         }
+                        continue;
                     }
                 }
                 verifyAddr += _uiAddrStep;

@@ -85,7 +85,7 @@ namespace AurixFlasher.FLASH
                     _Sectors.Add(0xA0180000);
                     _uiAddrEnd = 0xA0200000;
                 }
-                if (_nFlashBanks >= 1)
+                if (_nFlashBanks >= 2)
                 {
                     _Sectors.Add(0xA0200000);
                     addLogicalSectors(0xA0200000);
@@ -94,7 +94,7 @@ namespace AurixFlasher.FLASH
                     _Sectors.Add(0xA0380000);
                     _uiAddrEnd = 0xA0400000;
                 }
-                if (_nFlashBanks >= 2)
+                if (_nFlashBanks >= 3)
                 {
                     _Sectors.Add(0xA0400000);
                     addLogicalSectors(0xA0400000);

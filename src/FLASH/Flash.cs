@@ -208,7 +208,7 @@ namespace AurixFlasher.FLASH
                         // Write Each Word (LOW-HIGH)   -> 8 bytes total (2 sequential 32 bit addresses)
                         //      Must be Sequential Address, with increment +4 bytes Ex. 0xA0000000-0xA0000004\n\r
                         uint wordL = pMem.read32(uiPageAddress); uint wordU = pMem.read32(uiPageAddress + _uiAddrStep);
-                        AddrData += wordU + wordL;
+                        AddrData += (ulong)wordU + wordL;
                         bResult &= IfxFlash_loadPage(uiPageAddress, wordL, wordU);
                         uiPageAddress += (_uiAddrStep << 1);
                     }
@@ -385,7 +385,7 @@ namespace AurixFlasher.FLASH
                 uint uiFADDR0 = IFXFLASH_CMD_BASE_ADDRESS + (0x55F0); // Start Address
                 bResult = Globals.pACCESS.write32(uiFADDR0, wordL);
                 // Last Word
-                bResult = Globals.pACCESS.write32(uiFADDR0 + _uiAddrStep, wordU); // uiFADDR0 = @Start
+                bResult &= Globals.pACCESS.write32(uiFADDR0 + _uiAddrStep, wordU); // uiFADDR0 = @Start
                 return bResult;
             }
             catch (Exception e)

@@ -297,9 +297,10 @@ namespace AurixFlasher.Helper
             }
             catch (Exception ex)
             {
-                // An exception ends the loop; it is logged as an abort and the result gathered so
-                // far is returned.
+                // An exception ends the loop; it is logged as an abort and the words left unchecked
+                // make the result false.
                 Globals.myLogger.AddAbort(Globals.sAppName + "::" + ex.TargetSite.Name + "::Error: " + ex.Message);
+                res = false;
             }
 
             return res;
@@ -320,6 +321,7 @@ namespace AurixFlasher.Helper
             catch (Exception ex)
             {
                 Globals.myLogger.AddAbort(Globals.sAppName + "::" + ex.TargetSite.Name + "::Error: " + ex.Message);
+                res = false;
             }
             if (!res) Globals.myLogger.AddError(":PRG Error in DummyAccess mode");
             return res;

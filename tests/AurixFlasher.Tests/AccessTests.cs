@@ -69,6 +69,8 @@ namespace AurixFlasher.Tests
 
             Assert.Equal(0, Run("-fast", "off", "-copy", "on", "-dump", In("Flash.txt")).code);
 
+            // the two flash banks of the TC27x, 4 MB
+            Assert.Equal(0x100000, File.ReadLines(In("Flash.txt")).Count());
             var lines = File.ReadLines(In("Flash.txt")).Take((int)AppWords + 1).ToArray();
             for (uint i = 0; i < AppWords; i++)
                 Assert.Equal(string.Format("0x{0:X8}, 0x{1:X8}", 0xA0000000 + 4 * i, AppWord(i)), lines[i]);

@@ -127,14 +127,17 @@ namespace AurixFlasher.Tests
             Assert.Contains("Erase status: RES = 0x0 HS = 0xe", Read("logs/run.xml"));
         }
 
-        [Fact]
-        public void EraseOn_ErasesTheSectorWhoseFirstWordAloneIsUsed()
+        [Theory]
+        // a word at 0xA0000000, and the first word alone of the next logical sector, 0xA0004000
+        [InlineData(new uint[] { 0xA0000000, 0xA0004000 }, new uint[] { 0xA0000000, 2, 0, 0 })]
+        // the last logical sector of the first physical sector and the first of the next
+        [InlineData(new uint[] { 0xA0070000, 0xA0080000 }, new uint[] { 0xA0070000, 1, 0xA0080000, 1, 0, 0 })]
+        // no flash data: nothing to erase
+        [InlineData(new uint[0], new uint[] { 0, 0 })]
+        public void EraseOn_ErasesTheLogicalSectorsThatHoldData(uint[] words, uint[] table)
         {
-            // 2 KB from 0xA0000000 on, and the first word of the next logical sector, 0xA0004000
-            var lines = new[] { Record(4, 0, 0xA0, 0x00) }
-                .Concat(Enumerable.Range(0, 128).Select(i => Record(0, i * 16, Enumerable.Repeat((byte)0x5A, 16).ToArray())))
-                .Concat(new[] { Record(0, 0x4000, 1, 2, 3, 4), Record(1, 0) });
-            File.WriteAllLines(App, lines);
+            var lines = words.SelectMany(a => new[] { Record(4, 0, (byte)(a >> 24), (byte)(a >> 16)), Record(0, (ushort)a, 1, 2, 3, 4) });
+            File.WriteAllLines(App, lines.Concat(new[] { Record(1, 0) }));
 
             Assert.Equal(0, Run("-hex", App).code);
 
@@ -143,7 +146,7 @@ namespace AurixFlasher.Tests
             {
                 while (image.ReadUInt32() != 0x70005000 >> 12)
                     image.ReadBytes(4096);
-                Assert.Equal(new uint[] { 0xA0000000, 2, 0, 0 }, Enumerable.Range(0, 4).Select(_ => image.ReadUInt32()));
+                Assert.Equal(table, Enumerable.Range(0, table.Length).Select(_ => image.ReadUInt32()));
             }
         }
 
@@ -208,6 +211,19 @@ namespace AurixFlasher.Tests
             Assert.Contains("::Writing SRAM .......... (Done)", output);
             Assert.Contains(NoDifference + "\n::SRAM memory differences found: 0 Bytes", output);
             Assert.Equal(0, code);
+        }
+
+        [Fact]
+        public void SramVerify_ChecksEveryWordOfABlankPart()
+        {
+            // 1040 bytes of 0x11: one 1024-byte read-back burst and the four words after it
+            var sram = Enumerable.Range(0, 65).Select(i => Record(0, i * 16, Enumerable.Repeat((byte)0x11, 16).ToArray()));
+            WriteApp(App, 0x8000, new[] { Record(4, 0, 0x70, 0x01) }.Concat(sram).ToArray());
+
+            var (code, output) = VerifyApp();
+
+            Assert.Contains("::SRAM memory differences found: 1040 Bytes", output);
+            Assert.Equal(1, code);
         }
     }
 }
