@@ -23,8 +23,8 @@ namespace AurixFlasher
         public static uint uiFlashStartAddr { get; set; } // Aurix Flash Start Addr
         public static uint uiFlashEndAddr { get; set; } // Aurix Flash End Addr
         /// <summary>
-        /// Returns false if the file cannot be opened or parsing throws, otherwise true. bResult is
-        /// never cleared, so the loop ends only when Read returns null at the end of the file.
+        /// Returns false if the file cannot be opened, parsing throws or a word collides with data
+        /// already stored, which also ends the loop; otherwise true.
         /// </summary>
         public static bool OpenFileHex(string sFilePath, MemoryImage pMEM)
         {
@@ -67,10 +67,11 @@ namespace AurixFlasher
                         case (byte)RecType.rExtSegment:
                         case (byte)RecType.rExtLinear:
                             {
-                                // Both extended-address record kinds take their two data bytes as
-                                // the upper 16 address bits, e.g. bytes 0x80,0x01 give 0x80010000.
+                                // An extended linear record's two data bytes are the upper 16
+                                // address bits, e.g. bytes 0x80,0x01 give 0x80010000; an extended
+                                // segment record's are a segment, 4 bits up: 0x10,0x00 give 0x10000.
                                 // Later data records add their own 16-bit address to this base.
-                                uiExtAddress = (uint)(((((uint)Hex.irec.data[0]) << 8) + ((uint)Hex.irec.data[1])) << 16);
+                                uiExtAddress = (uint)(((((uint)Hex.irec.data[0]) << 8) + ((uint)Hex.irec.data[1])) << (Hex.irec.type == (byte)RecType.rExtSegment ? 4 : 16));
                                 offsetAddr = uiExtAddress;
                                 break;
                             }
@@ -111,11 +112,11 @@ namespace AurixFlasher
                                         }
                                         if (offsetAddr >= uiFlashStartAddr && offsetAddr < uiFlashEndAddr)
                                         {
-                                            pMEM.write32(offsetAddr | uiFlashOffset, uiWord);
+                                            bResult &= pMEM.write32(offsetAddr | uiFlashOffset, uiWord);
                                         }
                                         else
                                         {
-                                            pMEM.write32(offsetAddr, uiWord);
+                                            bResult &= pMEM.write32(offsetAddr, uiWord);
                                         }
 
                                         // The address advances by uiAddrStep per word rather than
@@ -144,6 +145,7 @@ namespace AurixFlasher
                 Globals.myLogger.AddAbort(Globals.sAppName + "::"
                                           + e.TargetSite.Name + "::"
                                           + "Error: " + e.Message, -1);
+                bFile.Close();
                 return false;
             }
         }

@@ -203,6 +203,7 @@ namespace AurixFlasher
                     catch (Exception e)
                     {
                         Globals.myLogger.AddAbort(Globals.sAppName + "::" + e.TargetSite.Name + "::Error: " + e.Message);
+                        bRet = false;
                     }
                 }
 

@@ -17,9 +17,9 @@ namespace AurixFlasher
     class SupportClass
     {
         /// <summary>
-        /// Picks the rule from sPath2's form. A '$' anywhere makes the first segment a user
-        /// environment variable. A leading ".." resolves against Globals.sAppPath. A leading "." or
-        /// anything else resolves against sPath1.
+        /// Picks the rule from sPath2's form. A '$' anywhere makes the first segment an environment
+        /// variable, read at user level and else from the process. A leading ".." resolves against
+        /// Globals.sAppPath. A leading "." or anything else resolves against sPath1.
         /// </summary>
         public static string PathCombine(string sPath1, string sPath2)
         {
@@ -39,9 +39,9 @@ namespace AurixFlasher
                 // a segment containing a space becomes two folders.
                 string[] delims = sPath2.Split(delimeter, StringSplitOptions.RemoveEmptyEntries);
 
-                // If the variable isn't set at user level the value is null, and Path.Combine then
-                // throws ArgumentNullException.
-                delims[0] = Environment.GetEnvironmentVariable(delims[0].Trim(), EnvironmentVariableTarget.User);
+                // If the variable isn't set at all the value is null, and Path.Combine then throws
+                // ArgumentNullException.
+                delims[0] = Environment.GetEnvironmentVariable(delims[0].Trim(), EnvironmentVariableTarget.User) ?? Environment.GetEnvironmentVariable(delims[0].Trim());
                 sPath2 = "";
                 foreach (string d in delims)
                 {
@@ -53,7 +53,7 @@ namespace AurixFlasher
             else if (sPath2.StartsWith(".."))
             {
                 string tempPath = Path.Combine(Globals.sAppPath, sPath2);
-                string[] delimeter = { " ", "/", "\\" };
+                string[] delimeter = { "/", "\\" };
                 string[] delims = tempPath.Split(delimeter, StringSplitOptions.RemoveEmptyEntries);
 
                 // Elementl niza bi trebao izgledati ovako:
@@ -61,13 +61,14 @@ namespace AurixFlasher
                 // Ukloniti bi trebalo ".." i jedan element pre njega
                 int j = 0;
                 // Example: with sAppPath "C:\Tools\App\" and "..\Cfg\a.json" the parts are C:,
-                // Tools, App, .., Cfg and a.json. C: becomes "C:\", and the ".." removes itself
-                // and App. j steps back two, so the next element is checked at its new index.
+                // Tools, App, .., Cfg and a.json. A drive such as C: becomes "C:\", and the ".."
+                // removes itself and App. j steps back two, so the next element is checked at its
+                // new index.
                 foreach (var element in delims)
                 {
-                    if (delims[j].ToUpper().Contains("C:"))
+                    if (delims[j].EndsWith(":"))
                     {
-                        delims[j] = "C:\\";
+                        delims[j] = delims[j] + "\\";
                     }
                     else if (delims[j].Contains(".."))
                     {

@@ -111,10 +111,9 @@ namespace AxForms
         /// </summary>
         private void OnResize()
         {
-            // Uses the form's outer Width and Height, which include the border and title bar, so
-            // the control is as large as the whole window rather than only its client area.
-            m_axCtrl.Width = Width;
-            m_axCtrl.Height = Height;
+            // Uses the form's client area, inside the border and title bar.
+            m_axCtrl.Width = ClientSize.Width;
+            m_axCtrl.Height = ClientSize.Height;
         }
     }
 }

@@ -173,6 +173,11 @@ namespace AurixFlasher.Tests
             var (code, output) = VerifyApp("-background", "7");
             Assert.Contains(NoDifference, output);
             Assert.Equal(0, code);
+
+            // a last option without its value stops the run before it erases
+            (code, output) = Run("-erase", "all", "-hex", App, "-background");
+            Assert.DoesNotContain("::Flash memory erase", output);
+            Assert.Equal(2, code);
         }
 
         [Fact]

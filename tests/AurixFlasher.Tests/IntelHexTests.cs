@@ -33,14 +33,17 @@ namespace AurixFlasher.Tests
                 Record(0, 0x0010, 0x11, 0x22, 0x33, 0x44, 0x55, 0x66),
                 Record(4, 0, 0x70, 0x00),
                 Record(0, 0x0100, 0x01, 0x02, 0x03, 0x04),
+                Record(2, 0, 0x10, 0x00),
+                Record(0, 0x0004, 0x05, 0x06, 0x07, 0x08),
                 Record(5, 0, 0x80, 0x01, 0x00, 0x20),
                 Record(1, 0)), image);
 
             Assert.True(ok);
-            Assert.Equal(3, image.Size());
+            Assert.Equal(4, image.Size());
             Assert.Equal(0x44332211u, image.read32(0xA0010010));
             Assert.Equal(0x00006655u, image.read32(0xA0010014));
             Assert.Equal(0x04030201u, image.read32(0x70000100));
+            Assert.Equal(0x08070605u, image.read32(0x00010004));
             Assert.Equal(0xA0010020u, image.uiPC);
             Assert.False(Globals.myLogger.IsAbort());
         }
