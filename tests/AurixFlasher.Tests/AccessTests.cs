@@ -69,9 +69,9 @@ namespace AurixFlasher.Tests
 
             Assert.Equal(0, Run("-fast", "off", "-copy", "on", "-dump", In("Flash.txt")).code);
 
+            var lines = File.ReadAllLines(In("Flash.txt"));
             // the two flash banks of the TC27x, 4 MB
-            Assert.Equal(0x100000, File.ReadLines(In("Flash.txt")).Count());
-            var lines = File.ReadLines(In("Flash.txt")).Take((int)AppWords + 1).ToArray();
+            Assert.Equal(0x100000, lines.Length);
             for (uint i = 0; i < AppWords; i++)
                 Assert.Equal(string.Format("0x{0:X8}, 0x{1:X8}", 0xA0000000 + 4 * i, AppWord(i)), lines[i]);
             Assert.Equal("0xA0005000, 0x00000000", lines[AppWords]);
