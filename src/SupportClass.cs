@@ -5,7 +5,6 @@
  * its version string.
  */
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using LATTE;
 using System.Diagnostics;
@@ -73,7 +72,7 @@ namespace AurixFlasher
                     else if (delims[j].Contains(".."))
                     {
                         delims[j - 1] = "";
-                        delims = ((IEnumerable<string>)delims).Take(j - 1).Concat(((IEnumerable<string>)delims).Skip(j + 1)).ToArray();
+                        delims = delims.Take(j - 1).Concat(delims.Skip(j + 1)).ToArray();
                         j -= 2;
                     }
                     j = j + 1;

@@ -73,12 +73,12 @@ namespace AurixFlasher.ACCESS
 
         public override bool write16(uint address, UInt16 data)
         {
-            return write32(address, (UInt32)data);
+            return write32(address, data);
         }
 
         public override bool write8(uint address, byte data)
         {
-            return write32(address, (UInt32)data);
+            return write32(address, data);
         }
 
 

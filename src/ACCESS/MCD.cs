@@ -206,7 +206,7 @@ namespace AurixFlasher.ACCESS
                 }
                 catch (Exception e)
                 {
-                    return (uint)_MemoryResetValue;
+                    return _MemoryResetValue;
                 }
             }            
             return retVal;

@@ -45,7 +45,7 @@ namespace AurixFlasher.FLASH
             try
             {
                 uint value = 0;
-                value = Globals.pACCESS.read32((uint)IFXFLASH_ID);
+                value = Globals.pACCESS.read32(IFXFLASH_ID);
                 value = value >> 16;
                 uint temp;
                 temp = value;
@@ -162,7 +162,7 @@ namespace AurixFlasher.FLASH
             ulong sum = 0;
 
             uint index = addr;
-            uint[] i = new uint[(int) _nPageSize];
+            uint[] i = new uint[_nPageSize];
             
             uint iPageStep = _uiAddrStep * 2;
             
@@ -227,7 +227,7 @@ namespace AurixFlasher.FLASH
             ulong sum = 0;
 
             uint index = addr;
-            uint[] i = new uint[(int) _nPageSize];
+            uint[] i = new uint[_nPageSize];
             
             uint iPageStep = _uiAddrStep * 2;
             
@@ -293,7 +293,7 @@ namespace AurixFlasher.FLASH
                 uint addr = _uiAddrStart;
                 uint lastAddress = _uiAddrEnd;
                 uint pageStep = _uiAddrStep * 2  ;
-                uint[] i = new uint[(int) _nPageSize];
+                uint[] i = new uint[_nPageSize];
                 ulong sum = 0;
                 uint sourceAddr = addr;
                 uint destAddr = addr;
@@ -452,10 +452,10 @@ namespace AurixFlasher.FLASH
                 uint addr2 = 0xAF00AAA8;
                 uint addr3 = 0xAF00AAA8;
            
-                result = Globals.pACCESS.write32((uint)addr0, (uint)uiSectorAddr);            
-                result &= Globals.pACCESS.write32((uint)addr1, (uint) 0x0001);
-                result &= Globals.pACCESS.write32((uint)addr2, (uint) 0x80);
-                result &= Globals.pACCESS.write32((uint)addr3, (uint) 0x5a);
+                result = Globals.pACCESS.write32(addr0, uiSectorAddr);            
+                result &= Globals.pACCESS.write32(addr1, 0x0001);
+                result &= Globals.pACCESS.write32(addr2, 0x80);
+                result &= Globals.pACCESS.write32(addr3, 0x5a);
 
                 result &= IfxFlash_waitUnbusy(ERASE_TIME_OUT); 
 
@@ -500,10 +500,10 @@ namespace AurixFlasher.FLASH
                 uint addr2 = 0xAF00AAA8;
                 uint addr3 = 0xAF00AAA8;
 
-                result = Globals.pACCESS.write32((uint)addr0, (uint)uiSectorAddr);
-                result &= Globals.pACCESS.write32((uint)addr1, (uint)0x0001);
-                result &= Globals.pACCESS.write32((uint)addr2, (uint)0x80);
-                result &= Globals.pACCESS.write32((uint)addr3, (uint)0x50);
+                result = Globals.pACCESS.write32(addr0, uiSectorAddr);
+                result &= Globals.pACCESS.write32(addr1, 0x0001);
+                result &= Globals.pACCESS.write32(addr2, 0x80);
+                result &= Globals.pACCESS.write32(addr3, 0x50);
 
                 result &= IfxFlash_waitUnbusy(ERASE_TIME_OUT); 
 
@@ -535,7 +535,7 @@ namespace AurixFlasher.FLASH
                 bool result = false;
                 uint addr = 0xAF005554;
                 
-                result = Globals.pACCESS.write32((uint)addr, (uint)0xF0);
+                result = Globals.pACCESS.write32(addr, 0xF0);
                 
                 return result;
             }
@@ -553,7 +553,7 @@ namespace AurixFlasher.FLASH
                 bool result = false;
                 uint addr = 0xAF005554;
                 
-                result = Globals.pACCESS.write32((uint)addr, (uint)0xFA);
+                result = Globals.pACCESS.write32(addr, 0xFA);
                 
                 return result;
             }
@@ -729,7 +729,7 @@ namespace AurixFlasher.FLASH
             {
                 bool result = false;
                 uint addr = 0xAF005554;
-                result = Globals.pACCESS.write32((uint)addr, (uint)0x50);
+                result = Globals.pACCESS.write32(addr, 0x50);
                 return result;
             }
             catch (Exception ex)
@@ -746,8 +746,8 @@ namespace AurixFlasher.FLASH
                 bool result = true;
                 uint addr = 0xAF0055F0;
 
-                result &= Globals.pACCESS.write32((uint)addr, wordL);
-                result &= Globals.pACCESS.write32((uint)(addr + _uiAddrStep), wordU);
+                result &= Globals.pACCESS.write32(addr, wordL);
+                result &= Globals.pACCESS.write32(addr + _uiAddrStep, wordU);
 
                 return result;
             }
@@ -770,10 +770,10 @@ namespace AurixFlasher.FLASH
                 uint addr2 = 0xAF00AAA8;
                 uint addr3 = 0xAF00AAA8;
 
-                result = Globals.pACCESS.write32((uint)addr0, (uint)pageAddr);
-                result &= Globals.pACCESS.write32((uint)addr1, (uint)0x0);
-                result &= Globals.pACCESS.write32((uint)addr2, (uint)0xa0);
-                result &= Globals.pACCESS.write32((uint)addr3, (uint)0x7a);
+                result = Globals.pACCESS.write32(addr0, pageAddr);
+                result &= Globals.pACCESS.write32(addr1, 0x0);
+                result &= Globals.pACCESS.write32(addr2, 0xa0);
+                result &= Globals.pACCESS.write32(addr3, 0x7a);
                 
 
                 return result;
@@ -792,7 +792,7 @@ namespace AurixFlasher.FLASH
             try
             {
                 numIters = 0;
-                while ((Globals.pACCESS.read32((uint)IFXFLASH_FSR) & 0x0000007F) != 0)   // BSY|OPER|SQER|PROER|PFPAGE|ESQER|PFSBER
+                while ((Globals.pACCESS.read32(IFXFLASH_FSR) & 0x0000007F) != 0)   // BSY|OPER|SQER|PROER|PFPAGE|ESQER|PFSBER
                 {
                     Thread.Sleep(iWait);
                     if (++numIters > 10)

@@ -115,7 +115,7 @@ namespace AurixFlasher.FLASH
                 // The device ID is the upper 16 bits of the ID register. Only 0x0053 and 0x0055
                 // are accepted; anything else aborts with false.
                 retVal = Globals.pACCESS.read32(IFXFLASH_ID) >> 16;
-                switch ((uint)retVal)
+                switch (retVal)
                 {
                     case 0x0053:
                         {

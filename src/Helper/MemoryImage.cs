@@ -184,13 +184,13 @@ namespace AurixFlasher.Helper
         {
             // Zero-extends to 32 bits and stores through write32, so at an aligned address the
             // whole word is replaced and its upper 16 bits become 0.
-            return write32(address, (UInt32)data);
+            return write32(address, data);
         }
 
         public bool write8(UInt32 address, byte data)
         {
             // write8(0xA0000000, 0xAB) stores 0x000000AB, replacing all four bytes of that word.
-            return write32(address, (UInt32)data);
+            return write32(address, data);
         }
 
         public UInt32 read32(UInt32 address)
@@ -266,7 +266,7 @@ namespace AurixFlasher.Helper
 
                 foreach (KeyValuePair<UInt32, UInt32> kvPair in _MEM)
                 {
-                    _uiCRC = _uiCRC + (UInt64)kvPair.Value;
+                    _uiCRC = _uiCRC + kvPair.Value;
                 }
             }
             catch (Exception ex)
