@@ -73,7 +73,6 @@ namespace AurixFlasher
         // GUI
         public static bool bEnableGUI = false;
         public static bool bBackground = false;
-        private static ThreadStart f;
         /// <summary>
         /// Created by InitForm; this form and the bars and labels below stay null until then, so
         /// code touching them must run after InitForm.

@@ -151,7 +151,7 @@ namespace AurixFlasher.ACCESS
                     return false;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -169,7 +169,7 @@ namespace AurixFlasher.ACCESS
                     return false;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -187,7 +187,7 @@ namespace AurixFlasher.ACCESS
                     return false;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -204,7 +204,7 @@ namespace AurixFlasher.ACCESS
                 {
                     retVal = MCD_Read32(address, _MemoryResetValue); 
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     return _MemoryResetValue;
                 }
@@ -220,7 +220,7 @@ namespace AurixFlasher.ACCESS
                 {
                     retVal = MCD_Read16(address, (ushort)_MemoryResetValue);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     return (UInt16)_MemoryResetValue;
                 }
@@ -236,7 +236,7 @@ namespace AurixFlasher.ACCESS
                 {
                     retVal = MCD_Read8(address, (byte)_MemoryResetValue);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     return (byte)_MemoryResetValue;
                 }
@@ -266,12 +266,12 @@ namespace AurixFlasher.ACCESS
                         return false;
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     return false;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }

@@ -207,7 +207,7 @@ namespace AurixFlasher.FLASH
                 int headerItems = 0;
                 ushort maxOfPageBurst = (ushort)(_pageBurstDimension + _uiAddrStep);
 
-                MemoryImage[] queue = getBlocks(firmware, maxOfPageBurst); ;
+                MemoryImage[] queue = getBlocks(firmware, maxOfPageBurst);
 
                 MemoryImage pMem = new MemoryImage();
                 ushort itemsIndex = 0;
@@ -316,7 +316,7 @@ namespace AurixFlasher.FLASH
                 int headerItems = 0;
                 ushort maxOfPageBurst = (ushort)(_pageDimension + _uiAddrStep);
 
-                MemoryImage[] queue = getBlocks(firmware, maxOfPageBurst); ;
+                MemoryImage[] queue = getBlocks(firmware, maxOfPageBurst);
 
                 MemoryImage pMem = new MemoryImage();
                 ushort itemsIndex = 0;                

@@ -47,10 +47,8 @@ namespace AurixFlasher.FLASH
                 uint value = 0;
                 value = Globals.pACCESS.read32(IFXFLASH_ID);
                 value = value >> 16;
-                uint temp;
-                temp = value;
 
-                switch (temp)
+                switch (value)
                 {
                     case 221:
                         _sType = "TC29x";
@@ -214,7 +212,6 @@ namespace AurixFlasher.FLASH
         {
             bool result = true;
             //Logical sectors have inequal sizes 
-            uint imageSize = (uint)pMem.Size();
             List<uint> uiSectorAddresses = new List<uint>();
 
             _LogicalSectors.Add(_uiAddrEnd);
