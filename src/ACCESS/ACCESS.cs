@@ -60,15 +60,15 @@ namespace AurixFlasher.ACCESS
         public virtual bool ResetAndHalt() { throw new NotSupportedException(); }
         public virtual bool ResetDevice() { throw new NotSupportedException(); }
         public virtual bool SetErrorReturnValue(uint uiErrorVal) { throw new NotSupportedException(); }
-        public virtual bool write32(uint uiuiAddr, uint data) { throw new NotSupportedException(); }
-        public virtual bool write16(uint uiuiAddr, ushort data) { throw new NotSupportedException(); }
-        public virtual bool write8(uint uiuiAddr, byte data) { throw new NotSupportedException(); }
+        public virtual bool write32(uint address, uint data) { throw new NotSupportedException(); }
+        public virtual bool write16(uint address, ushort data) { throw new NotSupportedException(); }
+        public virtual bool write8(uint address, byte data) { throw new NotSupportedException(); }
         public virtual bool writeBlock(uint startAddr, byte[] buffer, uint size) { throw new NotSupportedException(); }
         public virtual bool writeBlock32(Helper.MemoryImage mem) { throw new NotSupportedException(); }
-        public virtual uint read32(uint uiuiAddr) { throw new NotSupportedException(); }
+        public virtual uint read32(uint address) { throw new NotSupportedException(); }
         public virtual bool read32(UInt32 address, out UInt32 value) { throw new NotSupportedException(); }
-        public virtual ushort read16(uint uiuiAddr) { throw new NotSupportedException(); }
-        public virtual byte read8(uint uiuiAddr) { throw new NotSupportedException(); }
+        public virtual ushort read16(uint address) { throw new NotSupportedException(); }
+        public virtual byte read8(uint address) { throw new NotSupportedException(); }
         public virtual bool readBlock(uint startAddr, byte[] buffer, uint size) { throw new NotSupportedException(); }
         #endregion
 
