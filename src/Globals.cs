@@ -154,7 +154,7 @@ namespace AurixFlasher
             int barMargin = 40;
             int labelSpace = 10;
             int labelMargin = 10;
-            int barLabbelSpaceFix = 1;
+            int barLabelSpaceFix = 1;
 
             statusForm.Text = Application.ProductName + " " + Application.ProductVersion + " - " + Application.CompanyName;
             statusForm.Width = 500;
@@ -173,7 +173,7 @@ namespace AurixFlasher
             eraseBarLabel.Width = eraseBar.Width;
             // Each bar sits 1 pixel below its label, and each next label sits 10 pixels below the
             // previous bar, so the stack flows downward from y = 10.
-            eraseBar.Location = new Point(barSpace, eraseBarLabel.Location.Y + eraseBarLabel.Height + barLabbelSpaceFix);
+            eraseBar.Location = new Point(barSpace, eraseBarLabel.Location.Y + eraseBarLabel.Height + barLabelSpaceFix);
 
             // Inicializacija Flash ProgressBara
             flashBarLabel.Text = flashDefaultText + (bFlashIt ? "" : " - Not required");
@@ -181,7 +181,7 @@ namespace AurixFlasher
             flashBar.Style = ProgressBarStyle.Continuous;
             flashBar.Width = statusForm.Width - barSpace - barMargin;
             flashBarLabel.Width = eraseBar.Width;
-            flashBar.Location = new Point(barSpace, flashBarLabel.Location.Y + flashBarLabel.Height + barLabbelSpaceFix);
+            flashBar.Location = new Point(barSpace, flashBarLabel.Location.Y + flashBarLabel.Height + barLabelSpaceFix);
 
             // Inicializacija Verify ProgressBara
             verifyBarLabel.Text = verifyDefaultText + (bVerify ? "" : " - Not required");
@@ -189,7 +189,7 @@ namespace AurixFlasher
             verifyBar.Style = ProgressBarStyle.Continuous;
             verifyBar.Width = statusForm.Width - barSpace - barMargin;
             verifyBarLabel.Width = eraseBar.Width;
-            verifyBar.Location = new Point(barSpace, verifyBarLabel.Location.Y + verifyBarLabel.Height + barLabbelSpaceFix);
+            verifyBar.Location = new Point(barSpace, verifyBarLabel.Location.Y + verifyBarLabel.Height + barLabelSpaceFix);
 
             // Dodavanje ProgressBar-ova na formu
             statusForm.Controls.Add(eraseBarLabel);

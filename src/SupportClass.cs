@@ -32,11 +32,11 @@ namespace AurixFlasher
 
             if (sPath2.Contains('$'))
             {
-                string[] delimeter = { "$", " ", "/", "\\" };
+                string[] delimiters = { "$", " ", "/", "\\" };
                 // Example: "$TOOLS/bin/x.exe" splits into TOOLS, bin and x.exe, then TOOLS is
                 // replaced by the variable's value and the parts are joined. Spaces also split, so
                 // a segment containing a space becomes two folders.
-                string[] delims = sPath2.Split(delimeter, StringSplitOptions.RemoveEmptyEntries);
+                string[] delims = sPath2.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
 
                 // If the variable isn't set at all the value is null, and Path.Combine then throws
                 // ArgumentNullException.
@@ -52,8 +52,8 @@ namespace AurixFlasher
             else if (sPath2.StartsWith(".."))
             {
                 string tempPath = Path.Combine(Globals.sAppPath, sPath2);
-                string[] delimeter = { "/", "\\" };
-                string[] delims = tempPath.Split(delimeter, StringSplitOptions.RemoveEmptyEntries);
+                string[] delimiters = { "/", "\\" };
+                string[] delims = tempPath.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
 
                 // Elementl niza bi trebao izgledati ovako:
                 // C:" "DOUT" "ODS_T32_Flaxed" "DCRF_Scripts

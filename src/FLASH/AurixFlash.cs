@@ -134,7 +134,7 @@ namespace AurixFlasher.FLASH
             
             foreach (uint item in _Sectors)
             {
-                result = result && IfxFlash_erasePhisicalSector(item);
+                result = result && IfxFlash_erasePhysicalSector(item);
                 if (result == false)
                     break;
                 Console.Write(".");
@@ -198,7 +198,7 @@ namespace AurixFlasher.FLASH
 
             foreach(uint item in uiSectorAddresses)
             {
-                result = result && IfxFlash_erasePhisicalSector(item);
+                result = result && IfxFlash_erasePhysicalSector(item);
                 if (result == false)
                     break;
                 Console.Write(".");
@@ -353,7 +353,7 @@ namespace AurixFlasher.FLASH
                 
                 //set PC
                 result &= cpu0_set_pc(0xA0000020);
-                result &= cpu0_relese();
+                result &= cpu0_release();
                 return result;
                 
                 
@@ -430,7 +430,7 @@ namespace AurixFlasher.FLASH
             }
         }
         //.........................................................................
-        private bool IfxFlash_erasePhisicalSector(uint uiSectorAddr)
+        private bool IfxFlash_erasePhysicalSector(uint uiSectorAddr)
         {
             //Reset flash access state machine
             IfxFlash_resetToRead();
@@ -867,7 +867,7 @@ namespace AurixFlasher.FLASH
             }
         }
 
-        private bool cpu0_relese()
+        private bool cpu0_release()
         {
             try
             {
