@@ -204,7 +204,7 @@ namespace AurixFlasher.ACCESS
                 hStatus = connectDevice((int)Globals.mDUT.uiDASPortNumber);
                 if (hStatus == 0)
                 {
-                    hStatus = initDevice((int)Globals.mDUT.uiDASPortNumber, 2);
+                    hStatus = initDevice((int)Globals.mDUT.uiDASPortNumber, (int)DAS_DIO_HARD_RESET);
                     if (hStatus != 0)
                     {
                         Console.WriteLine(sErrorStr);

@@ -136,8 +136,8 @@ namespace AurixFlasher.FLASH
                 Console.Write(_sType);
                 Console.WriteLine();
                 Globals.myLogger.AddInfo("Identified Flash Memory Model as " + _sType, -1);
-                    // Step 1: upload flax to SRAM
-                    return FAMOS_init();
+                // upload flax to SRAM
+                return FAMOS_init();
             }
             catch (Exception e)
             {
