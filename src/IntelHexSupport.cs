@@ -71,7 +71,7 @@ namespace AurixFlasher
                                 // address bits, e.g. bytes 0x80,0x01 give 0x80010000; an extended
                                 // segment record's are a segment, 4 bits up: 0x10,0x00 give 0x10000.
                                 // Later data records add their own 16-bit address to this base.
-                                uiExtAddress = (uint)(((((uint)Hex.irec.data[0]) << 8) + ((uint)Hex.irec.data[1])) << (Hex.irec.type == (byte)RecType.rExtSegment ? 4 : 16));
+                                uiExtAddress = (((uint)Hex.irec.data[0] << 8) + Hex.irec.data[1]) << (Hex.irec.type == (byte)RecType.rExtSegment ? 4 : 16);
                                 offsetAddr = uiExtAddress;
                                 break;
                             }
