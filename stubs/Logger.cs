@@ -24,8 +24,6 @@ namespace LATTE
         private readonly string _version;
         private readonly string _xslFileName;
         private readonly List<Entry> _entries = new List<Entry>();
-        private bool _bAbort = false;
-        private bool _bError = false;
 
         public Logger(string appName, string version, string xslFileName)
         {
@@ -35,32 +33,21 @@ namespace LATTE
         }
 
         /// <summary>
-        /// Starts a new log: earlier entries and the abort and error marks are dropped.
+        /// Starts a new log: earlier entries, and with them any abort or error, are dropped.
         /// </summary>
         public void Init()
         {
             _entries.Clear();
-            _bAbort = false;
-            _bError = false;
         }
 
         public void AddInfo(string text, int code = -1) { Add("Info", text, code); }
         public void AddWarning(string text, int code = -1) { Add("Warning", text, code); }
 
-        public void AddError(string text, int code = -1)
-        {
-            _bError = true;
-            Add("Error", text, code);
-        }
+        public void AddError(string text, int code = -1) { Add("Error", text, code); }
+        public void AddAbort(string text, int code = -1) { Add("Abort", text, code); }
 
-        public void AddAbort(string text, int code = -1)
-        {
-            _bAbort = true;
-            Add("Abort", text, code);
-        }
-
-        public bool IsAbort() { return _bAbort; }
-        public bool IsError() { return _bError; }
+        public bool IsAbort() { return _entries.Exists(e => e.Kind == "Abort"); }
+        public bool IsError() { return _entries.Exists(e => e.Kind == "Error"); }
 
         public void ToXml(string file)
         {
