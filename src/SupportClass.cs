@@ -40,7 +40,8 @@ namespace AurixFlasher
 
                 // If the variable isn't set at all the value is null, and Path.Combine then throws
                 // ArgumentNullException.
-                delims[0] = Environment.GetEnvironmentVariable(delims[0].Trim(), EnvironmentVariableTarget.User) ?? Environment.GetEnvironmentVariable(delims[0].Trim());
+                string variable = delims[0].Trim();
+                delims[0] = Environment.GetEnvironmentVariable(variable, EnvironmentVariableTarget.User) ?? Environment.GetEnvironmentVariable(variable);
                 sPath2 = "";
                 foreach (string d in delims)
                 {
